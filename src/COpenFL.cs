@@ -4,6 +4,8 @@
  * takes a running gap-frame total at each check. SeparationOverload is an IOException whose
  * Describe formats its device, missing milliseconds, p95 and budget through Labels.
  */
+using System.IO;
+
 namespace Separatit;
 
 record Route(

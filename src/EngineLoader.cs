@@ -22,6 +22,14 @@ using NAudio.Wave;
 
 namespace Separatit;
 
+/// <summary>Automatic takes the GPU only where a discrete one exists.</summary>
+enum EngineMode { Automatic, Cpu, Gpu }
+
+/// <summary>
+/// A tier's value is its GpuTuning preset tier; Tier2 has the tightest budget, 80 ms.
+/// </summary>
+enum SeparationTier { Automatic = -1, Tier0 = 0, Tier1 = 1, Tier2 = 2 }
+
 static class NativeAudio
 {
     /// <summary>
@@ -446,6 +454,13 @@ sealed class OutputRecording
 
     readonly record struct Block(byte[] Bytes, int Length);
 }
+/// <summary>Reads and sets the render endpoint of one process for one role; null is the default.</summary>
+interface IPlayerAudioPolicy
+{
+    string? Get(uint pid, NAudio.CoreAudioApi.Role role);
+    void Set(uint pid, NAudio.CoreAudioApi.Role role, string? endpoint);
+}
+
 /// <summary>Per-process render endpoint routing for the WASAPI session's roles.</summary>
 sealed class PlayerAudioPolicy : IPlayerAudioPolicy, IDisposable
 {

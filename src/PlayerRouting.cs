@@ -9,6 +9,7 @@
  */
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using NAudio.CoreAudioApi;
