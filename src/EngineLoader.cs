@@ -8,6 +8,8 @@
  * blocking, writing them on a background task to a temporary WAV that RecordingTake later saves or
  * deletes. PlayerAudioPolicy reads and sets one process's render endpoint through a WinRT
  * activation factory's function table.
+ * EngineMode and SeparationTier name the engine and quality tier a route asks for, and
+ * IPlayerAudioPolicy is the part of PlayerAudioPolicy that PlayerRouteJournal calls.
  */
 using System;
 using System.Buffers;
