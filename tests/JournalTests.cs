@@ -7,9 +7,12 @@ using NAudio.CoreAudioApi;
 
 namespace Separatit.Tests;
 
-public class JournalTests
+public class JournalTests : IDisposable
 {
-    readonly string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "routes", "journal.json");
+    readonly string dir = Directory.CreateTempSubdirectory().FullName;
+    string path => Path.Combine(dir, "routes", "journal.json");
+
+    public void Dispose() => Directory.Delete(dir, true);
 
     sealed class Policy : IPlayerAudioPolicy
     {

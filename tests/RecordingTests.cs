@@ -8,9 +8,11 @@ using NAudio.Wave;
 
 namespace Separatit.Tests;
 
-public class RecordingTests
+public class RecordingTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory().FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
 
     /// A recording names its temporary WAV from the temp path when it is made, so the temp path
     /// points at the test's folder only while it is made.

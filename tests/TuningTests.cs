@@ -41,17 +41,21 @@ public class TuningTests : IDisposable
     // Local app data points at a fresh temporary folder while a test runs; Save is called only
     // when that took effect (not on Windows), so no test writes outside it.
     readonly string? appData;
+    readonly string dir = Directory.CreateTempSubdirectory().FullName;
     readonly string? saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public TuningTests()
     {
         if (OperatingSystem.IsWindows()) return;
-        var dir = Directory.CreateTempSubdirectory().FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         if (Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) == dir) appData = dir;
     }
 
-    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
+        Directory.Delete(dir, true);
+    }
 
     [Fact]
     public void PicksTheFirstFittingPairOfTheTopTierAndCachesIt()
