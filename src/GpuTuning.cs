@@ -28,7 +28,7 @@ sealed class GpuTuning(IReadOnlyList<GpuAdapter> adapters)
     /// </summary>
     private bool canCache;
 
-    private static string CacheFile => Path.Combine(
+    internal static string CacheFile => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Separatit", "gpu-profile.json");
 

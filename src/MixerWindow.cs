@@ -26,8 +26,8 @@ sealed class MixerWindow : Window
     sealed record Settings(string? Language = null, EngineMode Engine = EngineMode.Automatic,
         SeparationTier Tier = SeparationTier.Automatic);
 
-    static readonly string Folder = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Separatit");
+    /// <summary>The local app-data folder that also holds GpuTuning's cache.</summary>
+    static readonly string Folder = Path.GetDirectoryName(GpuTuning.CacheFile)!;
     static string SettingsFile => Path.Combine(Folder, "settings.json");
 
     /// <summary>
