@@ -354,6 +354,12 @@ internal sealed class AudioMixer : IDisposable
             // output back into the capture.
             if (monitor is not null && (monitor.ID == route.IsolationEndpoint || VBCable.IsSameCable(enumerator, monitor, route.IsolationEndpoint)))
                 throw new InvalidOperationException("Choose a different monitor output to prevent an audio loop.");
+            // The player's route and capture are declared before the output, so they are disposed
+            // only after its render thread, which reads them, has stopped.
+            using PlayerRouting.MonitorRoute? player = route.Process != 0 && route.IsolationEndpoint is { } endpoint && !route.SendToCable
+                ? new PlayerRouting.MonitorRoute(fm, route.Process, endpoint, route.RedirectPlayer) : null;
+            player?.WaitUntilReady(cancellationToken);
+            using ProcessAudio? process = processCapture && route.HasMonitor && loopback is null ? new ProcessAudio(route.Process) : null;
             using RenderStream? output = monitor is null ? null : new RenderStream(monitor, (input is not null || route.PlaysInstrument) && !route.SendToCable, route.ExclusiveOutput);
             // True when exclusive mode was requested but a stream opened shared.
             ExclusiveUnavailable = route.ExclusiveInput && input?.Exclusive == false || route.ExclusiveOutput && output?.Exclusive == false;
@@ -365,10 +371,6 @@ internal sealed class AudioMixer : IDisposable
             // In two-track mode each cable channel carries its own mono signal, and MixOutputFrame
             // builds them.
             bool twoTrack = route.SendToCable && output?.Channels == 2;
-            using PlayerRouting.MonitorRoute? player = route.Process != 0 && route.IsolationEndpoint is { } endpoint && !route.SendToCable
-                ? new PlayerRouting.MonitorRoute(fm, route.Process, endpoint, route.RedirectPlayer) : null;
-            player?.WaitUntilReady(cancellationToken);
-            using ProcessAudio? process = processCapture && route.HasMonitor && loopback is null ? new ProcessAudio(route.Process) : null;
             ISampleProvider? backing = process is not null ? AtMixRate(process) : loopback?.Source;
             if (split != IntPtr.Zero)
             {

@@ -23,8 +23,8 @@ sealed class GpuTuning(IReadOnlyList<GpuAdapter> adapters)
     internal const double Headroom = 0.8;
 
     /// <summary>
-    /// Set by Select only when the winner fit within Headroom, so Save never stores a choice that
-    /// ran over budget.
+    /// Set by Select only when the winner fit within Headroom and no tier was requested, so Save
+    /// never stores a choice that ran over budget or one Automatic did not make.
     /// </summary>
     private bool canCache;
 
@@ -90,8 +90,8 @@ sealed class GpuTuning(IReadOnlyList<GpuAdapter> adapters)
 
     internal void Save(string signature)
     {
-        // Nothing is written for a choice read back from the cache or for one that ran over
-        // Headroom.
+        // Nothing is written for a choice read back from the cache, for one that ran over Headroom
+        // or for one limited to a requested tier, which Automatic would otherwise read back.
         if (Selected == null || !canCache || UsedCache) return;
         var file = CacheFile;
         var temp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -155,7 +155,7 @@ sealed class GpuTuning(IReadOnlyList<GpuAdapter> adapters)
         nint Winner(Candidate winner)
         {
             Selected = new(winner.Adapter.Key, winner.Tier);
-            canCache = winner.Load <= Headroom;
+            canCache = winner.Load <= Headroom && requestedTier is null;
             var handle = held;
             // Clearing held hands the winning handle to the caller, so the finally's CloseHeld
             // leaves it open.

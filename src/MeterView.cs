@@ -202,8 +202,8 @@ sealed class TrackMeter : FrameworkElement
         // The level jumps up to a louder target at once but falls no faster than the release rate:
         // 0.3 s after a full-scale reading into silence it stands at 0.75.
         var released = Math.Max(target, Math.Max(0, value - ReleasePerSecond * elapsed));
-        // Changes under 0.002 skip the redraw.
-        if (Math.Abs(value - released) < 0.002) return;
+        // Changes under 0.002 skip the redraw, except the last step down to silence.
+        if (Math.Abs(value - released) < 0.002 && (released > 0 || value == 0)) return;
         value = released;
         InvalidateVisual();
     }

@@ -28,9 +28,9 @@ sealed class PlayerRouteJournal(string path)
 	readonly List<Entry> entries = File.Exists(path) ? JsonSerializer.Deserialize<List<Entry>>(File.ReadAllBytes(path)) ?? throw new InvalidDataException(path) : [];
 
 	/// <summary>
-	/// Journals the owner's current outputs at most once per identity, so a later call never
-	/// overwrites the originals with the cable. With reapply false, a role already on the cable is
-	/// left alone; with reapply true, both roles are rewritten.
+	/// Journals the owner's current outputs at most once per identity and cable, so a later call
+	/// never overwrites the originals with the cable. With reapply false, a role already on the
+	/// cable is left alone; with reapply true, both roles are rewritten.
 	/// </summary>
 	internal void Redirect(IPlayerAudioPolicy policy, uint pid, PlayerIdentity player, string cable, bool reapply)
 	{
@@ -39,7 +39,7 @@ sealed class PlayerRouteJournal(string path)
 
 		if (!Same(console, cable) || !Same(multimedia, cable))
 		{
-			if (!entries.Any(e => e.Player == player))
+			if (!entries.Any(e => e.Player == player && Same(e.Cable, cable)))
 			{
 				entries.Add(new(player, pid, cable, console, multimedia));
 				Save();

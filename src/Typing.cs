@@ -130,8 +130,9 @@ internal sealed class Typing
         // Recenters the bend: the first data byte is 0 and the second is 0x40.
         if (key == bending) { bending = null; hx(0xE0u << 16 | 0x40u); return true; }
         if (!held.Remove(key, out int note)) return false;
-        if (sustain) sustained.Add(note);
-        else if (!mouseNotes.Contains(note)) hw(note, 0);
+        // A note that another key still holds, after an octave shift, keeps sounding.
+        if (sustain && !held.ContainsValue(note)) sustained.Add(note);
+        else if (!sustain && !mouseNotes.Contains(note) && !held.ContainsValue(note)) hw(note, 0);
         if (DrumKit) HighlightPad(note); else Highlight(key);
         return true;
     }

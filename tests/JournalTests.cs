@@ -61,6 +61,14 @@ public class JournalTests : IDisposable
         new PlayerRouteJournal(path).Restore(policy, entry => entry.Pid);
         Assert.Equal(("speakers", "headphones"), policy.Of(7));
         Assert.False(File.Exists(path));
+
+        // An entry kept while the player was not running, then a redirect to another cable: both
+        // are journaled, and the restore goes back past the first cable.
+        journal.Redirect(policy, 7, Player(7), "CABLE", false);
+        journal.Restore(policy, _ => null);
+        journal.Redirect(policy, 7, Player(7), "CABLE B", false);
+        journal.Restore(policy, entry => entry.Pid);
+        Assert.Equal(("speakers", "headphones"), policy.Of(7));
     }
 
     [Fact]

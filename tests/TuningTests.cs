@@ -90,11 +90,14 @@ public class TuningTests : IDisposable
         Assert.Equal(["kb2", "ks2", "kb1", "ks1", "kb1"], rig.Calls);
         Assert.False(tuning.UsedCache);
 
-        // A requested tier limits the search, and a cached pair outside it is not tried.
+        // A requested tier limits the search, a cached pair outside it is not tried, and its pick
+        // is not cached for Automatic.
         rig = new Rig(("kb1", [100]), ("ks1", [80]));
         tuning = new GpuTuning([Small, Big]);
         rig.Select(tuning, new GpuChoice("kb", 2), tier: 1);
         Assert.Equal(["kb1", "ks1"], rig.Calls);
+        if (appData != null) tuning.Save("tier");
+        Assert.Null(GpuTuning.Read("tier"));
     }
 
     [Fact]
