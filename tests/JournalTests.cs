@@ -64,6 +64,7 @@ public class JournalTests : IDisposable
 
         // An entry kept while the player was not running, then a redirect to another cable: both
         // are journaled, and the restore goes back past the first cable.
+        journal = new PlayerRouteJournal(path);
         journal.Redirect(policy, 7, Player(7), "CABLE", false);
         journal.Restore(policy, _ => null);
         journal.Redirect(policy, 7, Player(7), "CABLE B", false);
