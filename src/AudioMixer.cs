@@ -62,7 +62,7 @@ internal sealed class AudioMixer : IDisposable
     /// </summary>
     private readonly int[] muted = new int[5];
     private int masterVolume = 100;
-    private PlayerRouting fm;
+    private PlayerRouting playerRouting;
     private readonly float[] peaks = new float[5];
     internal DiagnosticLog Diagnostics { get; } = new();
     /// <summary>
@@ -108,7 +108,7 @@ internal sealed class AudioMixer : IDisposable
     internal string? ActiveDevice { get; private set; }
     internal int LatencyMilliseconds { get; private set; }
 
-    public AudioMixer(PlayerRouting playerRouting) => fm = playerRouting;
+    public AudioMixer(PlayerRouting playerRouting) => this.playerRouting = playerRouting;
 
     internal void SetTrack(int index, int volume, bool mute)
     {
@@ -357,7 +357,7 @@ internal sealed class AudioMixer : IDisposable
             // The player's route and capture are declared before the output, so they are disposed
             // only after its render thread, which reads them, has stopped.
             using PlayerRouting.MonitorRoute? player = route.Process != 0 && route.IsolationEndpoint is { } endpoint && !route.SendToCable
-                ? new PlayerRouting.MonitorRoute(fm, route.Process, endpoint, route.RedirectPlayer) : null;
+                ? new PlayerRouting.MonitorRoute(playerRouting, route.Process, endpoint, route.RedirectPlayer) : null;
             player?.WaitUntilReady(cancellationToken);
             using ProcessAudio? process = processCapture && route.HasMonitor && loopback is null ? new ProcessAudio(route.Process) : null;
             using RenderStream? output = monitor is null ? null : new RenderStream(monitor, (input is not null || route.PlaysInstrument) && !route.SendToCable, route.ExclusiveOutput);

@@ -283,7 +283,7 @@ sealed class PlayerRouting(string journalPath)
 		using var policy = redirect ? new PlayerAudioPolicy() : null;
 		var journal = policy == null ? null : new PlayerRouteJournal(journalPath);
 		var fixedOutputSinceTicks = 0L;
-		var redirectSelf = new HashSet<uint>();
+		var redirected = new HashSet<uint>();
 		// Policy routes are compared with this form of the id, and session endpoints with cable
 		// itself.
 		var sessionCableId = PlayerAudioPolicy.RenderId(cable);
@@ -347,7 +347,7 @@ sealed class PlayerRouting(string journalPath)
 					// later polls.
 					foreach (var owner in sessions.Select(static s => s.Pid).Prepend(pid).Distinct())
 					{
-						if (redirectSelf.Contains(owner))
+						if (redirected.Contains(owner))
 						{
 							continue;
 						}
@@ -367,7 +367,7 @@ sealed class PlayerRouting(string journalPath)
 						{
 							var ownerExcluded = sessions.Any(s => s.Pid == owner && s.Active && s.Endpoint != cable);
 							journal!.Redirect(policy, owner, identity, sessionCableId, ownerExcluded);
-							redirectSelf.Add(owner);
+							redirected.Add(owner);
 						}
 						catch (ArgumentException ex) when (ex.HResult == unchecked((int)0x80070057) && !sessions.Any(s => s.Pid == owner)) { }
 					}

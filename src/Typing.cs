@@ -62,8 +62,8 @@ internal sealed class Typing
     /// sustain ends or on Release.
     /// </summary>
     private readonly HashSet<int> sustained = [];
-    private readonly Action<int, int> hw;
-    private readonly Action<uint> hx;
+    private readonly Action<int, int> play;
+    private readonly Action<uint> send;
     private Window? panel;
     private TextBlock? status;
     private bool sustain;
@@ -74,7 +74,7 @@ internal sealed class Typing
     /// The digit key that started a bend, so that only its key-up recenters the pitch.
     /// </summary>
     private Key? bending;
-    public Typing(Action<int, int> play, Action<uint> send) { hw = play; hx = send; }
+    public Typing(Action<int, int> play, Action<uint> send) { this.play = play; this.send = send; }
     internal bool KeyDown(Key key, bool repeated)
     {
         // Returns false so that Ctrl and Alt shortcuts are left unhandled for the window.
@@ -96,7 +96,7 @@ internal sealed class Typing
                 // Dropping a re-struck note from sustained keeps a later ReleaseSustain from
                 // cutting it off while its key is still down.
                 sustained.Remove(note);
-                hw(note, velocity);
+                play(note, velocity);
                 if (DrumKit) HighlightPad(note); else Highlight(key);
             }
             return true;
@@ -104,11 +104,11 @@ internal sealed class Typing
         int modulation = Array.IndexOf(Modulation, key);
         // Packs status 0xB0, controller 1 and a value spread over 0 to 127. For example, D5 is
         // index 2, and 2 * 127 / 5 = 50, while D8 gives 127.
-        if (modulation >= 0) { if (!repeated) hx((uint)(0xB0 << 16 | 1 << 8 | modulation * 127 / 5)); return true; }
+        if (modulation >= 0) { if (!repeated) send((uint)(0xB0 << 16 | 1 << 8 | modulation * 127 / 5)); return true; }
         if (key is Key.D1 or Key.D2)
         {
             // D1 sends the lowest bend (both data bytes 0), and D2 sends the highest (both 0x7F).
-            if (!repeated) { bending = key; hx(key == Key.D1 ? 0xE0u << 16 : 0xE0u << 16 | 0x7Fu << 8 | 0x7Fu); }
+            if (!repeated) { bending = key; send(key == Key.D1 ? 0xE0u << 16 : 0xE0u << 16 | 0x7Fu << 8 | 0x7Fu); }
             return true;
         }
         if (key is not (Key.Tab or Key.C or Key.V or Key.X or Key.Z)) return false;
@@ -128,27 +128,27 @@ internal sealed class Typing
     internal bool KeyUp(Key key)
     {
         // Recenters the bend: the first data byte is 0 and the second is 0x40.
-        if (key == bending) { bending = null; hx(0xE0u << 16 | 0x40u); return true; }
+        if (key == bending) { bending = null; send(0xE0u << 16 | 0x40u); return true; }
         if (!held.Remove(key, out int note)) return false;
         // A note that another key still holds, after an octave shift, keeps sounding.
         if (sustain && !held.ContainsValue(note)) sustained.Add(note);
-        else if (!sustain && !mouseNotes.Contains(note) && !held.ContainsValue(note)) hw(note, 0);
+        else if (!sustain && !mouseNotes.Contains(note) && !held.ContainsValue(note)) play(note, 0);
         if (DrumKit) HighlightPad(note); else Highlight(key);
         return true;
     }
-    private void ReleaseSustain() { foreach (int note in sustained) hw(note, 0); sustained.Clear(); }
+    private void ReleaseSustain() { foreach (int note in sustained) play(note, 0); sustained.Clear(); }
     internal void Release()
     {
         var played = held.Keys.ToArray();
         // Distinct prevents a note held by both a key and the mouse from getting two note-offs.
-        foreach (int note in held.Values.Concat(mouseNotes).Distinct()) hw(note, 0);
+        foreach (int note in held.Values.Concat(mouseNotes).Distinct()) play(note, 0);
         held.Clear(); mouseNotes.Clear();
         foreach (var key in played) Highlight(key);
         foreach (var note in padButtons.Keys) HighlightPad(note);
         ReleaseSustain();
-        if (bending is not null) { bending = null; hx(0xE0u << 16 | 0x40u); }
+        if (bending is not null) { bending = null; send(0xE0u << 16 | 0x40u); }
         // Sends a modulation value of 0.
-        hx(0xB0u << 16 | 1u << 8);
+        send(0xB0u << 16 | 1u << 8);
     }
     internal void SetDrumKit(bool on)
     {
@@ -174,11 +174,11 @@ internal sealed class Typing
             {
                 var button = new Button { Content = $"{pad.Key}\n{owner.Text("drum." + pad.Sound)}", Width = 65, Height = 43, FontSize = 10, Focusable = false };
                 // Add fails when the pad is already down, so a second press does not retrigger it.
-                button.PreviewMouseLeftButtonDown += (_, _) => { if (mouseNotes.Add(pad.Note)) hw(pad.Note, velocity); HighlightPad(pad.Note); };
-                button.PreviewMouseLeftButtonUp += (_, _) => { if (mouseNotes.Remove(pad.Note) && !held.ContainsValue(pad.Note)) hw(pad.Note, 0); HighlightPad(pad.Note); };
+                button.PreviewMouseLeftButtonDown += (_, _) => { if (mouseNotes.Add(pad.Note)) play(pad.Note, velocity); HighlightPad(pad.Note); };
+                button.PreviewMouseLeftButtonUp += (_, _) => { if (mouseNotes.Remove(pad.Note) && !held.ContainsValue(pad.Note)) play(pad.Note, 0); HighlightPad(pad.Note); };
                 // A mouse-up followed by a capture loss sends only one note-off, because the
                 // second Remove returns false.
-                button.LostMouseCapture += (_, _) => { if (mouseNotes.Remove(pad.Note) && !held.ContainsValue(pad.Note)) hw(pad.Note, 0); HighlightPad(pad.Note); };
+                button.LostMouseCapture += (_, _) => { if (mouseNotes.Remove(pad.Note) && !held.ContainsValue(pad.Note)) play(pad.Note, 0); HighlightPad(pad.Note); };
                 padButtons[pad.Note] = button;
                 HighlightPad(pad.Note);
                 // Lays out a grid 68 px wide and 47 px high. For example, index 7 lands at x 136,
