@@ -37,7 +37,7 @@ internal sealed class AudioMixer : IDisposable
     /// The shared mix format is 48 kHz stereo IEEE float, and Rate and the block sizes below assume
     /// it.
     /// </summary>
-    internal static readonly WaveFormat MixFormat = WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2);
+    internal static readonly WaveFormat MixFormat = WaveFormat.CreateIeeeFloatWaveFormat(Rate, 2);
     internal const int Rate = 48_000;
     /// <summary>
     /// The default block is 256 frames, about 5.3 ms at 48 kHz, and the meter decay is scaled
@@ -47,7 +47,6 @@ internal sealed class AudioMixer : IDisposable
     internal static readonly string[] Names = { "Vocals", "Bass", "Drums", "Other", "Sing/Jam" };
     // A separated slice summed with its neighbouring slices can overshoot.
     // Trim the vector once before the fader, without muting that source on its own.
-    private const int Block = 256;
     /// <summary>
     /// 10^-0.1 is about 0.794, a cut of 2 dB applied to every stem gain.
     /// </summary>
@@ -417,8 +416,8 @@ internal sealed class AudioMixer : IDisposable
     {
         // On exclusive monitoring the endpoint's own period is the graph clock. Otherwise
         // microphone monitoring and instrument playing use shorter blocks for lower latency.
-        int blockFrames = output is { Exclusive: true } ? output.PeriodFrames : input is not null ? 64
-            : route.PlaysInstrument && !route.SendToCable ? 128 : FramesPerBlock;
+        int blockFrames = output is { Exclusive: true } ? output.PeriodFrames : input is not null ? MonitoringBuffer.MixerFrames
+            : route.PlaysInstrument && !route.SendToCable ? MonitoringBuffer.InstrumentFrames : FramesPerBlock;
         // Decays meters at the same rate per second for any block size. For 64 frames, 0.9^0.25 is
         // about 0.974 per block.
         float meterDecay = MathF.Pow(0.9f, blockFrames / (float)FramesPerBlock);

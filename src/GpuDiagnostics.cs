@@ -12,7 +12,7 @@ namespace Separatit;
 
 internal static class GpuDiagnostics
 {
-    private const int Block = 256, Seconds = 3;
+    private const int Block = AudioMixer.FramesPerBlock, Seconds = 3;
 
     internal static int Run(string logPath)
     {

@@ -47,7 +47,7 @@ internal static class MonitoringBuffer
     bool render = false)
   {
     if (fundamental <= 0 || minimum <= 0 || maximum < minimum) return 0;
-    int target = render ? (int)Math.Ceiling(rate * (double)MixerFrames / 48000.0) : (rate + 499) / 500;
+    int target = render ? (int)Math.Ceiling(rate * (double)MixerFrames / AudioMixer.Rate) : (rate + 499) / 500;
     int frames = Math.Min((int)(((long)Math.Max(minimum, target) + fundamental - 1)
       / fundamental * fundamental), maximum / fundamental * fundamental);
     return frames < minimum ? 0 : frames;
@@ -177,7 +177,7 @@ internal sealed class CaptureQueue : NAudio.Wave.ISampleProvider
       {
         int slot = Slot(written + i);
         // Capture times are extrapolated at the nominal rate; an unknown time stays long.MinValue.
-        frameTimes[slot / 2] = time == long.MinValue ? time : time + (long)i * 10_000_000 / rate;
+        frameTimes[slot / 2] = time == long.MinValue ? time : time + i * AudioClock.Second / rate;
         if (silent) ring[slot] = ring[slot + 1] = 0;
         else
         {
@@ -206,7 +206,7 @@ internal sealed class CaptureQueue : NAudio.Wave.ISampleProvider
       long delta = time - clockTime;
       // A negative delta falls through, fails the range check and just resets the reference.
       if (delta >= 0 && delta < 500_000) return; // measure over at least 50 ms
-      double observed = (written - clockFrame) * 10_000_000.0 / ((double)delta * rate);
+      double observed = (written - clockFrame) * (double)AudioClock.Second / ((double)delta * rate);
       // Accepts only ratios within 1% and moves 35% toward them. Example: 2410 frames in 50 ms at
       // 48 kHz observes 1.00417, moving a ratio of 1 to about 1.00146.
       if (observed is > 0.99 and < 1.01) clockRatio += (observed - clockRatio) * 0.35;
@@ -325,7 +325,7 @@ internal sealed class CaptureQueue : NAudio.Wave.ISampleProvider
         long captured = frameTimes[Slot(read + whole) / 2];
         // Adds the fractional frame, in 100-ns units, to the stored time of the frame before it.
         LastFrameTime = captured == long.MinValue
-          ? captured : captured + (long)((last - whole) * 10_000_000 / rate);
+          ? captured : captured + (long)((last - whole) * AudioClock.Second / rate);
         // Example: phase 0.3, 64 frames at ratio 1.001 gives 64.364, so read advances 64 and phase
         // becomes 0.364.
         double next = phase + frames * ratio;
@@ -354,7 +354,7 @@ internal sealed class CaptureQueue : NAudio.Wave.ISampleProvider
 
 /// <summary>Renders in fixed-size blocks and hands them out to requests of any size.</summary>
 internal sealed class BlockPump(int channels, Action<float[], float[], long> render,
-  int framesPerBlock = 256)
+  int framesPerBlock = AudioMixer.FramesPerBlock)
 {
   private readonly float[] block = new float[framesPerBlock * 2];
   private readonly float[] take = new float[framesPerBlock * 2];
@@ -391,7 +391,7 @@ internal sealed class BlockPump(int channels, Action<float[], float[], long> ren
 /// </summary>
 internal sealed class RecordAligner
 {
-  private const int Capacity = 48000;
+  private const int Capacity = AudioMixer.Rate;
   private const int FadeFrames = 480;
   internal const int MaxDelay = 24000;
   private readonly float[] history = new float[Capacity * 2];
@@ -414,7 +414,7 @@ internal sealed class RecordAligner
   {
     if (lastCaptured == long.MinValue) return -1;
     // Example: a 20,000-unit (2 ms) gap is 96 frames, plus 127 for 128-frame blocks gives 223.
-    double observed = (firstHeard - lastCaptured) * 48000.0 / AudioClock.Second + framesPerBlock - 1;
+    double observed = (firstHeard - lastCaptured) * (double)AudioMixer.Rate / AudioClock.Second + framesPerBlock - 1;
     if (observed <= 0 || observed > MaxDelay) return -1;
     // Smooth single measurements with a slow running average.
     estimate = estimate < 0 ? observed : estimate + (observed - estimate) * .05;
@@ -467,7 +467,7 @@ internal sealed class StereoContinuity
   private float lastLeft, lastRight, startLeft, startRight;
   private int remaining;
   private bool inGap;
-  public StereoContinuity(int rate = 48000)
+  public StereoContinuity(int rate = AudioMixer.Rate)
   {
     rampFrames = rate * 2 / 1000;
   }

@@ -48,7 +48,7 @@ sealed class VstInstrument : IDisposable
         var error = new byte[512];
         // Opens at a rate of 48000. On failure the message is read up to its first zero byte, or
         // the whole 512-byte buffer if there is none.
-        handle = sm_vst_open(instrument.Path, instrument.Id, 48_000, error, error.Length);
+        handle = sm_vst_open(instrument.Path, instrument.Id, AudioMixer.Rate, error, error.Length);
         if (handle == 0)
         {
             var end = Array.IndexOf(error, (byte)0);
