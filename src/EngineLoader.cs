@@ -172,7 +172,7 @@ static class NativeAudio
             // The device string is "dev:" followed by the adapter id reported by sep_gpu_adapter.
             var candidate = Open(error => sep_gpu_probe(path, "dev:" + adapter.Id, preset, out p95, error, error.Length));
             return (candidate, p95);
-        }, sep_split_close, tier == SeparationTier.Automatic ? (int?)null : (int)tier);
+        }, sep_split_close, tier == SeparationTier.Automatic ? null : (int)tier);
         // Saved only after Select returns; if it throws, nothing is saved.
         tuning.Save(signature);
         return stream;

@@ -67,7 +67,7 @@ internal sealed class CaptureQueue : NAudio.Wave.ISampleProvider
 {
   private enum SampleType
     {Float32, Pcm8, Pcm16, Pcm24, Pcm32}
-  private readonly CaptureQueue.SampleType type;
+  private readonly SampleType type;
   private readonly int frameBytes;
   private readonly int leftOffset;
   private readonly int rightOffset;
@@ -126,11 +126,11 @@ internal sealed class CaptureQueue : NAudio.Wave.ISampleProvider
       ? extensible.ToStandardWaveFormat() : format;
     type = standard switch
     {
-      {Encoding: NAudio.Wave.WaveFormatEncoding.IeeeFloat, BitsPerSample: 32} => CaptureQueue.SampleType.Float32,
-      {Encoding: NAudio.Wave.WaveFormatEncoding.Pcm, BitsPerSample: 8} => CaptureQueue.SampleType.Pcm8,
-      {Encoding: NAudio.Wave.WaveFormatEncoding.Pcm, BitsPerSample: 16} => CaptureQueue.SampleType.Pcm16,
-      {Encoding: NAudio.Wave.WaveFormatEncoding.Pcm, BitsPerSample: 24} => CaptureQueue.SampleType.Pcm24,
-      {Encoding: NAudio.Wave.WaveFormatEncoding.Pcm, BitsPerSample: 32} => CaptureQueue.SampleType.Pcm32,
+      {Encoding: NAudio.Wave.WaveFormatEncoding.IeeeFloat, BitsPerSample: 32} => SampleType.Float32,
+      {Encoding: NAudio.Wave.WaveFormatEncoding.Pcm, BitsPerSample: 8} => SampleType.Pcm8,
+      {Encoding: NAudio.Wave.WaveFormatEncoding.Pcm, BitsPerSample: 16} => SampleType.Pcm16,
+      {Encoding: NAudio.Wave.WaveFormatEncoding.Pcm, BitsPerSample: 24} => SampleType.Pcm24,
+      {Encoding: NAudio.Wave.WaveFormatEncoding.Pcm, BitsPerSample: 32} => SampleType.Pcm32,
       _ => throw new NotSupportedException($"Unsupported capture format: {format}.")
     };
     // A negative channel with multi-channel input reads the first two channels; otherwise the
@@ -341,10 +341,10 @@ internal sealed class CaptureQueue : NAudio.Wave.ISampleProvider
   {
     float value = type switch
     {
-      CaptureQueue.SampleType.Float32 => BitConverter.ToSingle(data, at),
-      CaptureQueue.SampleType.Pcm8 => (data[at] - 128) / 128f,
-      CaptureQueue.SampleType.Pcm16 => BitConverter.ToInt16(data, at) / 32768f,
-      CaptureQueue.SampleType.Pcm24 => (data[at] | data[at + 1] << 8 | (sbyte)data[at + 2] << 16) / 8388608f,
+      SampleType.Float32 => BitConverter.ToSingle(data, at),
+      SampleType.Pcm8 => (data[at] - 128) / 128f,
+      SampleType.Pcm16 => BitConverter.ToInt16(data, at) / 32768f,
+      SampleType.Pcm24 => (data[at] | data[at + 1] << 8 | (sbyte)data[at + 2] << 16) / 8388608f,
       _ => BitConverter.ToInt32(data, at) / (float)int.MaxValue
     };
     // Non-finite floats become silence so they cannot spread through interpolation.

@@ -1,17 +1,8 @@
 /*
  * Defines a small round activity light whose visibility follows incoming peak readings.
  */
-using System.Media;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
-using Microsoft.Win32;
-using NAudio.Dsp;
-using NAudio.Midi;
-using Application = System.Windows.Application;
-using StackPanel = System.Windows.Controls.StackPanel;
 
 namespace Separatit;
 
