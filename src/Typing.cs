@@ -131,8 +131,11 @@ internal sealed class Typing
         if (key == bending) { bending = null; send(0xE0u << 16 | 0x40u); return true; }
         if (!held.Remove(key, out int note)) return false;
         // A note that another key still holds, after an octave shift, keeps sounding.
-        if (sustain && !held.ContainsValue(note)) sustained.Add(note);
-        else if (!sustain && !mouseNotes.Contains(note) && !held.ContainsValue(note)) play(note, 0);
+        if (!held.ContainsValue(note))
+        {
+            if (sustain) sustained.Add(note);
+            else if (!mouseNotes.Contains(note)) play(note, 0);
+        }
         if (DrumKit) HighlightPad(note); else Highlight(key);
         return true;
     }
